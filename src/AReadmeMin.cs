@@ -59,3 +59,18 @@ public sealed record Handoff(
     string WorkingDirectory,
     List<string> Arguments,
     RegistryValue Registry);
+
+/// <summary>What the lobby says about itself and its pinned build. Mirrors /v1/info.</summary>
+public sealed record ServerInfo(
+    string ServerName,
+    string? Motd,
+    bool Https,
+    bool Registration,
+    bool ManifestReady,
+    string? ManifestId,
+    string? ManifestError,
+    int FileCount,
+    long TotalBytes);
+
+/// <summary>The account a sign-in or registration opened a session for.</summary>
+public sealed record LoginResult(string Username, long AccountId);

@@ -4,7 +4,6 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        // Per-monitor DPI awareness only applies if set before any window is created.
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // Per-monitor DPI awareness is set by the DpiAwareness key in App.config.
     }
 }

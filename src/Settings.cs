@@ -251,7 +251,6 @@ public sealed class SettingsForm : Form
             using var d = new FolderBrowserDialog
             {
                 Description = description,
-                UseDescriptionForTitle = true,
                 SelectedPath = box.Text,
             };
             if (d.ShowDialog(this) == DialogResult.OK) box.Text = d.SelectedPath;

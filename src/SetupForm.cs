@@ -131,7 +131,7 @@ public sealed class SetupForm : Form
     _installSelf.CheckedChanged += (_, _) => _desktop.Enabled = _installSelf.Checked;
     _browse.Click += (_, _) =>
     {
-      using var dialog = new FolderBrowserDialog { Description = "Choose where the game files go", UseDescriptionForTitle = true, SelectedPath = _folder.Text };
+      using var dialog = new FolderBrowserDialog { Description = "Choose where the game files go", SelectedPath = _folder.Text };
       if (dialog.ShowDialog(this) == DialogResult.OK) _folder.Text = dialog.SelectedPath;
     };
     _test.Click += async (_, _) => await TestAsync();
