@@ -202,7 +202,8 @@ public sealed class SettingsForm : Form
             if (Installer.IsInstalled)
             {
                 Installer.Uninstall();
-                Application.Exit();
+                // Application.Exit from inside this dialog leaves Mono's outer message loop running.
+                Environment.Exit(0);
             }
             else
             {
