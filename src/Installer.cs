@@ -23,11 +23,11 @@ public static class Installer
     public static string ProgramDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", FolderName);
 
-    public static bool IsInstalled => File.Exists(Path.Combine(ProgramDir, Path.GetFileName(CurrentExe)));
+    public static bool IsInstalled => File.Exists(InstalledExe);
 
     /// <summary>True when the running copy is the installed one.</summary>
     public static bool IsRunningInstalled => string.Equals(
-        Path.GetFullPath(Path.GetDirectoryName(CurrentExe)!), Path.GetFullPath(ProgramDir), StringComparison.OrdinalIgnoreCase);
+        Path.GetFullPath(LauncherDir), Path.GetFullPath(ProgramDir), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The launcher's own folder when it holds game files, else null.</summary>
     public static string? GameFolder => HoldsGameFiles(LauncherDir) ? LauncherDir : null;
@@ -37,6 +37,8 @@ public static class Installer
         GameFolder ?? Directory.EnumerateDirectories(LauncherDir).FirstOrDefault(HoldsGameFiles);
 
     private static string LauncherDir => Path.GetDirectoryName(CurrentExe)!;
+
+    private static string InstalledExe => Path.Combine(ProgramDir, Path.GetFileName(CurrentExe));
 
     private static bool HoldsGameFiles(string folder) => File.Exists(Path.Combine(folder, ClientConfiguration));
 
@@ -59,7 +61,7 @@ public static class Installer
                      f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)))
             File.Copy(file, Path.Combine(ProgramDir, Path.GetFileName(file)), true);
 
-        var exe = Path.Combine(ProgramDir, Path.GetFileName(CurrentExe));
+        var exe = InstalledExe;
         using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey))
         {
             key.SetValue("DisplayName", Branding.Product);

@@ -60,9 +60,10 @@ var sessions = new ConcurrentDictionary<string, Account>();
 var app = builder.Build();
 
 IResult Error(int status, string text) => Results.Json(new { error = text }, statusCode: status);
-Account? Caller(HttpRequest request) =>
+string Token(HttpRequest request) =>
     request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ", StringComparison.Ordinal)
-    && sessions.TryGetValue(header["Bearer ".Length..], out var account) ? account : null;
+        ? header["Bearer ".Length..] : "";
+Account? Caller(HttpRequest request) => sessions.TryGetValue(Token(request), out var account) ? account : null;
 string NewToken() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
 object Session(Account account)
 {
@@ -102,8 +103,7 @@ app.MapPost("/v1/login", (Credentials body) =>
 
 app.MapPost("/v1/logout", (HttpRequest request) =>
 {
-    var header = request.Headers.Authorization.ToString();
-    if (header.StartsWith("Bearer ", StringComparison.Ordinal)) sessions.TryRemove(header["Bearer ".Length..], out _);
+    sessions.TryRemove(Token(request), out _);
     return Results.NoContent();
 });
 
