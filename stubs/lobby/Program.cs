@@ -1,7 +1,7 @@
 // STAND-IN: a plain replacement for the game's lobby server, so the launcher can be run and
-// tested here. It serves ../shared/lobby-protocol.md and nothing more: accounts and sessions live
-// in memory, the manifest is computed from the game folder named by --game, /v1/client serves
-// the file named by --client, and shards come from shards.json beside it.
+// tested here. It serves the /v1 calls that the launcher's LobbyClient makes and nothing more:
+// accounts and sessions live in memory, the manifest is computed from the game folder named by
+// --game, /v1/client serves the file named by --client, and shards come from shards.json beside it.
 //
 //   dotnet run --project stubs/lobby -- --urls http://127.0.0.1:5080 --game stubs/lobby/game
 //       [--client stubs/client/bin/Debug/net48/client.exe] [--registration false]
