@@ -68,12 +68,13 @@ internal static class Theme
 
     /// <summary>
     /// Recurses into every child, so controls inside group boxes and panels are styled too. Only a
-    /// Form gets the dark background; other containers keep their own.
+    /// Form gets the dark background and text colour outright; other controls keep what their case
+    /// below gives them.
     /// </summary>
     public static void Apply(Control root)
     {
         root.BackColor = root is Form ? Back : root.BackColor;
-        root.ForeColor = Text;
+        root.ForeColor = root is Form ? Text : root.ForeColor;
         foreach (Control c in root.Controls)
         {
             switch (c)
