@@ -4,7 +4,7 @@ namespace SwtorLauncher;
 public sealed record ProgressInfo(string Phase, long DoneBytes, long TotalBytes,
     int DoneFiles, int TotalFiles, double BytesPerSecond, string Current);
 
-/// <summary>Outcome of <see cref="Installer.VerifyAsync"/>: what doesn't match.</summary>
+/// <summary>Outcome of <see cref="GameFiles.VerifyAsync"/>: what doesn't match.</summary>
 public sealed record VerifyResult(string ManifestId, List<ManifestFile> Bad,
     long BadBytes, int Checked)
 {

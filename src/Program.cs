@@ -5,7 +5,7 @@ namespace SwtorLauncher;
 
 /// <summary>
 /// WinExe entry point. Bootstraps the WinForms application with per-monitor DPI awareness and
-/// visual styles, then shows the login form.
+/// visual styles, then shows the main window.
 /// </summary>
 internal static class Program
 {
@@ -48,7 +48,7 @@ internal static class Program
                 return;
         }
 
-        // Returns only when the login form closes, which ends the process.
+        // Returns only when the main window closes, which ends the process.
         Application.Run(new MainForm(settings));
     }
 }
