@@ -69,8 +69,8 @@ public static class Branding
         g.DrawImage(art, (size.Width - w) / 2f, (size.Height - h) * anchorY, w, h);
 
         // dim is an alpha value; outside 0–255 FromArgb throws.
-        using var dim_ = new SolidBrush(Color.FromArgb(dim, 8, 10, 16));
-        g.FillRectangle(dim_, 0, 0, size.Width, size.Height);
+        using var shade = new SolidBrush(Color.FromArgb(dim, 8, 10, 16));
+        g.FillRectangle(shade, 0, 0, size.Width, size.Height);
         // The +1 covers the row lost when an odd height halves.
         using var fade = new LinearGradientBrush(
             new Rectangle(0, size.Height / 2, size.Width, size.Height / 2 + 1),

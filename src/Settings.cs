@@ -95,7 +95,7 @@ public sealed class Settings
 /// </summary>
 public sealed class SettingsForm : Form
 {
-    private readonly Settings _s;
+    private readonly Settings _settings;
     private readonly TextBox _lobby;
     private readonly Button _test;
     private readonly Label _testResult;
@@ -112,7 +112,7 @@ public sealed class SettingsForm : Form
 
     public SettingsForm(Settings settings)
     {
-        _s = settings;
+        _settings = settings;
         // The pin is edited in this copy and only written back on Save, so Forget followed by
         // Cancel keeps the stored pin.
         _pinned = settings.PinnedCertificateSha256;
@@ -333,22 +333,22 @@ public sealed class SettingsForm : Form
 
         // Comparison ignores case and surrounding spaces, so changing only capitalisation keeps
         // the pin.
-        bool lobbyChanged = !string.Equals(_s.LobbyUrl, _lobby.Text.Trim(), StringComparison.OrdinalIgnoreCase);
+        bool lobbyChanged = !string.Equals(_settings.LobbyUrl, _lobby.Text.Trim(), StringComparison.OrdinalIgnoreCase);
         // A fingerprint trusted for one lobby must not carry over to another address, so any URL
         // change clears it.
-        _s.PinnedCertificateSha256 = lobbyChanged ? "" : _pinned;   // a new URL is a new pin
-        _s.LobbyUrl = _lobby.Text.Trim();
-        _s.RequireHttps = _https.Checked;
-        _s.InstallDirectory = folder;
-        _s.SeedDirectory = _seed.Text.Trim();
+        _settings.PinnedCertificateSha256 = lobbyChanged ? "" : _pinned;   // a new URL is a new pin
+        _settings.LobbyUrl = _lobby.Text.Trim();
+        _settings.RequireHttps = _https.Checked;
+        _settings.InstallDirectory = folder;
+        _settings.SeedDirectory = _seed.Text.Trim();
         // The list always has a selection because the constructor sets one and the drop-down list
         // style cannot be cleared.
-        _s.Language = (string)_lang.SelectedItem!;
-        _s.FullVerify = _full.Checked;
-        _s.DownloadConnections = (int)_conn.Value;
-        _s.HashThreads = (int)_threads.Value;
-        _s.CloseOnLaunch = _close.Checked;
-        _s.Save();
+        _settings.Language = (string)_lang.SelectedItem!;
+        _settings.FullVerify = _full.Checked;
+        _settings.DownloadConnections = (int)_conn.Value;
+        _settings.HashThreads = (int)_threads.Value;
+        _settings.CloseOnLaunch = _close.Checked;
+        _settings.Save();
         DialogResult = DialogResult.OK;
         Close();
     }
