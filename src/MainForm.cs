@@ -13,10 +13,10 @@ public sealed class MainForm : Form
     private List<ManifestFile> _bad = new();
     private CancellationTokenSource? _busy;
 
-    private readonly Label _title = new() { Text = "SWTOR DX12", AutoSize = true, Font = new Font("Segoe UI", 22, FontStyle.Bold), ForeColor = Theme.Accent, BackColor = Color.Transparent };
+    private readonly Label _title = new() { Text = Branding.ShortName, AutoSize = true, Font = new Font("Segoe UI", 22, FontStyle.Bold), ForeColor = Theme.Accent, BackColor = Color.Transparent };
     private readonly Label _server = new() { AutoSize = true, ForeColor = Theme.Text, BackColor = Color.Transparent, UseMnemonic = false };
     private readonly Label _motd = new() { AutoSize = false, Width = 560, Height = 44, ForeColor = Theme.Text, BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
-    private readonly Panel _warning = new() { BackColor = Color.FromArgb(215, 110, 74, 10), Height = 30, Dock = DockStyle.Top, Visible = false };
+    private readonly Panel _warning = new() { BackColor = Color.FromArgb(215, Theme.WarnBack), Height = 30, Dock = DockStyle.Top, Visible = false };
     private readonly Label _warningText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.White, BackColor = Color.Transparent, Padding = new Padding(12, 0, 0, 0), UseMnemonic = false };
 
     private readonly TextBox _user = new() { Width = 236 };
@@ -43,7 +43,7 @@ public sealed class MainForm : Form
     public MainForm(Settings settings)
     {
         _settings = settings;
-        Text = "SWTOR DX12 Launcher " + Program.Version;
+        Text = Branding.Product + " " + Program.Version;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
@@ -102,7 +102,7 @@ public sealed class MainForm : Form
         Theme.Primary(_play);
         // re-apply the translucent colours after theming
         header.BackColor = Color.FromArgb(120, 8, 10, 16);
-        _warning.BackColor = Color.FromArgb(215, 110, 74, 10);
+        _warning.BackColor = Color.FromArgb(215, Theme.WarnBack);
         _log.BackColor = Color.FromArgb(14, 17, 24);
         _log.BorderStyle = BorderStyle.None;
         _user.Text = settings.LastUsername;
@@ -473,13 +473,13 @@ public sealed class MainForm : Form
         {
             SetStatus("Fetching the patched client...");
             present = await files.FetchPatchedClientAsync(_lobby!, ct);
-            if (present) Log("Downloaded the patched client from the lobby to swtor/retailclient/swtor_RC2_patched.exe");
+            if (present) Log("Downloaded the patched client from the lobby to " + GameFiles.PatchedClient);
         }
         if (present) SetStatus(verified + " — ready to play", Theme.Good);
         else
         {
             SetStatus("Patched client missing — cannot launch", Theme.Bad);
-            Log("No patched client at swtor/retailclient/swtor_RC2_patched.exe. " +
+            Log("No patched client at " + GameFiles.PatchedClient + ". " +
                 (fetch ? "The lobby does not provide one; add your own at that path." : "Press Repair to fetch it from the lobby, or add your own at that path."));
         }
     }
@@ -515,8 +515,8 @@ public sealed class MainForm : Form
             SetStatus("Patched client missing — cannot launch", Theme.Bad);
             return;
         }
-        if (GameLauncher.ClientRunning("swtor/retailclient/swtor_RC2_patched.exe") &&
-            MessageBox.Show(this, "The game client is already running. Start another one?", "SWTOR DX12 Launcher",
+        if (GameLauncher.ClientRunning(GameFiles.PatchedClient) &&
+            MessageBox.Show(this, "The game client is already running. Start another one?", Branding.Product,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
 

@@ -17,7 +17,7 @@ public sealed class Settings
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    public string LobbyUrl { get; set; } = "https://lobby.example";
+    public string LobbyUrl { get; set; } = Branding.DefaultLobbyUrl;
     public bool RequireHttps { get; set; } = true;
     public string PinnedCertificateSha256 { get; set; } = "";
     public string InstallDirectory { get; set; } = "";
@@ -117,7 +117,7 @@ public sealed class SettingsForm : Form
         // Cancel keeps the stored pin.
         _pinned = settings.PinnedCertificateSha256;
 
-        Text = "SWTOR DX12 Launcher — Settings";
+        Text = Branding.Product + " — Settings";
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         ShowInTaskbar = false;

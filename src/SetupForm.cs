@@ -34,7 +34,7 @@ public sealed class SetupForm : Form
   public SetupForm(Settings settings)
   {
     _settings = settings;
-    Text = "SWTOR DX12 Launcher — Setup";
+    Text = Branding.Product + " — Setup";
     FormBorderStyle = FormBorderStyle.FixedDialog;
     MaximizeBox = MinimizeBox = false;
     StartPosition = FormStartPosition.CenterScreen;
@@ -44,7 +44,7 @@ public sealed class SetupForm : Form
     AutoScaleDimensions = new SizeF(96, 96);
     Font = new Font("Segoe UI", 9.5f);
 
-    var banner = new BannerPanel(Branding.Art(settings.InstallDirectory, _local), "SWTOR DX12", "Welcome! Let's get the game set up.") { Height = 120 };
+    var banner = new BannerPanel(Branding.Art(settings.InstallDirectory, _local), Branding.ShortName, "Welcome! Let's get the game set up.") { Height = 120 };
 
     var grid = new FormGrid();
     grid.Span(FormGrid.Heading("Lobby server"), topMargin: 0);
@@ -107,7 +107,7 @@ public sealed class SetupForm : Form
 
     // An empty or whitespace setting falls back to the sample address, which the user is expected
     // to replace.
-    _lobby.Text = string.IsNullOrWhiteSpace(settings.LobbyUrl) ? "https://lobby.example" : settings.LobbyUrl;
+    _lobby.Text = string.IsNullOrWhiteSpace(settings.LobbyUrl) ? Branding.DefaultLobbyUrl : settings.LobbyUrl;
     _https.Checked = settings.RequireHttps;
     _folder.Text = !string.IsNullOrWhiteSpace(settings.InstallDirectory) ? settings.InstallDirectory : DefaultFolder;
     if (_local is not null)
