@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
-
 namespace SwtorLauncher;
 
 public sealed class MainForm : Form
