@@ -16,12 +16,12 @@ public static class Branding
 
     private const string ArtPath = @"swtor\retailclient\LoadingScreens\LoadingScreen.jpg";
 
-    private static Image _art;
-    private static string _artSource;
+    private static Image? _art;
+    private static string? _artSource;
 
     /// <summary>The first installed client's loading screen, or null if none is
     /// present yet. Cached by path.</summary>
-    public static Image Art(params string[] gameFolders)
+    public static Image? Art(params string?[] gameFolders)
     {
         // Caller folders are tried first; the auto-detected install is only a fallback.
         foreach (var dir in gameFolders.Append(Installer.DetectLocalGameFiles()))
@@ -53,7 +53,7 @@ public static class Branding
     /// <summary>Paints <paramref name="art"/> to cover <paramref name="size"/> with
     /// a bottom shade so the text above stays legible. Always lands on an opaque
     /// bitmap, so the caller's layout result is the same whether or not art exists.</summary>
-    public static Bitmap Cover(Image art, Size size, float anchorY = 0.35f, int dim = 120)
+    public static Bitmap Cover(Image? art, Size size, float anchorY = 0.35f, int dim = 120)
     {
         // Bitmap rejects zero sizes, so an empty area still yields 1×1.
         var bmp = new Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height));
